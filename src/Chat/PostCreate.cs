@@ -17,9 +17,7 @@ namespace MobileCrm.Server.Plugins.Chat
 
             var topicId = ((EntityReference)value).Id;
 
-            // The operation id is passed here, while the comment plugin passes the organization id
-            // in this position.
-            SendPushNotifications(organization, context.OperationId, topicId, target.Id, target);
+            SendPushNotifications(organization, context.OrganizationId, topicId, target.Id, target);
         }
     }
 }

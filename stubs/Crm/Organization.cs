@@ -5,6 +5,7 @@
 using System;
 using System.Activities;
 using System.Collections.Generic;
+using System.Net;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Metadata;
 
@@ -15,6 +16,25 @@ namespace Crm
         private readonly List<(string Message, string Entity, IPlugin Plugin)> _steps = new List<(string, string, IPlugin)>();
         internal readonly Dictionary<string, Dictionary<Guid, Entity>> Tables = new Dictionary<string, Dictionary<Guid, Entity>>();
         internal readonly Dictionary<string, EntityMetadata> Metadata = new Dictionary<string, EntityMetadata>();
+
+        /// <summary>
+        /// The code posts to the push service's fixed address; it goes to the address in the
+        /// setting PUSH_SERVICE_URL instead, where stubs/PushService listens, so that nothing
+        /// leaves this machine.
+        /// </summary>
+        static Organization()
+        {
+            WebRequest.RegisterPrefix("https://svc.renvaren.net/", new PushServiceRoute());
+        }
+
+        private class PushServiceRoute : IWebRequestCreate
+        {
+            public WebRequest Create(Uri uri)
+            {
+                var pushService = new Uri(Environment.GetEnvironmentVariable("PUSH_SERVICE_URL") ?? "http://127.0.0.1:5080/");
+                return WebRequest.CreateHttp(new Uri(pushService, uri.PathAndQuery));
+            }
+        }
 
         public Guid Id { get; } = Guid.NewGuid();
 

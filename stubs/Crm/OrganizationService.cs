@@ -206,7 +206,7 @@ namespace Crm
 
         private static QueryExpression ToExpression(QueryByAttribute query)
         {
-            var expression = new QueryExpression(query.EntityName) { ColumnSet = query.ColumnSet, PageInfo = query.PageInfo };
+            var expression = new QueryExpression(query.EntityName) { ColumnSet = query.ColumnSet ?? new ColumnSet(), PageInfo = query.PageInfo };
             for (int i = 0; i < query.Attributes.Count; i++)
                 expression.Criteria.AddCondition(query.Attributes[i], ConditionOperator.Equal, query.Values[i]);
             expression.Orders.AddRange(query.Orders);
