@@ -59,7 +59,7 @@ namespace MobileCrm.Server.Plugins.Chat
 		protected void SendPushNotifications(IOrganizationService organization, Guid organizationId, Guid topicId, Guid postId, Entity entity)
 		{
 			object topicRegardingType = null, topicRegardingName = null, senderValue;
-			var topic = organization.Retrieve("renvaren_chattopic", topicId, new ColumnSet("renvaren_regardingobjectentity", "renvaren_name"));
+			var topic = organization.Retrieve("renvaren_chattopic", topicId, new ColumnSet("renvaren_regardingobjectentity", "renvaren_regardingobjectid", "renvaren_name"));
 			if (topic != null)
 			{
 				topic.Attributes.TryGetValue("renvaren_regardingobjectentity", out topicRegardingType);

@@ -3,7 +3,7 @@ using System.Threading;
 
 namespace PushService
 {
-    public static class Program
+    internal static class Program
     {
         public static void Main()
         {
