@@ -1,3 +1,4 @@
+// The push service stand-in as a program (see PushServer.cs): listens at PUSH_SERVICE_URL until stopped.
 using System;
 using System.Threading;
 
