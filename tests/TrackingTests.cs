@@ -4,6 +4,7 @@ using System.Linq;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Query;
 using MobileCrm.Server.Plugins.Example;
+using MobileCrm.Server.Plugins.Tracking;
 using Xunit;
 
 namespace MobileCrm.Server.Plugins.Tests
@@ -13,7 +14,13 @@ namespace MobileCrm.Server.Plugins.Tests
     /// </summary>
     public class TrackingTests
     {
-        private readonly IOrganizationService _service = Program.CreateOrganization().CreateOrganizationService(null);
+        private readonly Crm.Organization _organization = Program.CreateOrganization();
+        private readonly IOrganizationService _service;
+
+        public TrackingTests()
+        {
+            _service = _organization.CreateOrganizationService(null);
+        }
 
         private List<(int Action, int ObjectTypeCode, string Tracking)> Tracking()
         {
@@ -85,6 +92,24 @@ namespace MobileCrm.Server.Plugins.Tests
             _service.Execute(new OrganizationRequest(Program.RemoveItemAction) { ["ItemId"] = itemId, ["GroupId"] = groupId });
 
             Assert.Equal(new[] { (1, 10013, $"{itemId},{groupId}") }, Tracking());
+        }
+
+        [Fact]
+        public void EachStepKeepsItsOwnConfiguration()
+        {
+            _organization.RegisterStep("Update", "team", new UpdateTracking("team,9", null));
+            _organization.RegisterStep("Disassociate", "account", new DisassociateTracking("account_contacts,20", null));
+            _organization.RegisterStep("renvaren_RemoveGroupItem", "renvaren_questiongroup", new RemoveItemTracking("renvaren_questiongroupitem,10014", null));
+            var contactId = _service.Create(new Entity("contact"));
+            var user = new EntityReference("renvaren_chatuser", _service.Create(new Entity("renvaren_chatuser")));
+            var topic = _service.Create(new Entity("renvaren_chattopic"));
+            Guid itemId = Guid.NewGuid(), groupId = Guid.NewGuid();
+
+            _service.Update(new Entity("contact", contactId) { ["ownerid"] = new EntityReference("systemuser", Guid.NewGuid()) });
+            _service.Disassociate("renvaren_chattopic", topic, new Relationship("renvaren_chattopic_chatuser"), new EntityReferenceCollection { user });
+            _service.Execute(new OrganizationRequest(Program.RemoveItemAction) { ["ItemId"] = itemId, ["GroupId"] = groupId });
+
+            Assert.Equal(new[] { (2, 2, contactId.ToString()), (1, 10005, $"{topic},{user.Id}"), (1, 10013, $"{itemId},{groupId}") }, Tracking());
         }
 
         [Fact]

@@ -184,7 +184,7 @@ namespace MobileCrm.Server.Plugins.Activities
 					Chat.ChatBase.WriteDevice(writer, device, false);
 			}
 
-			request.GetResponse();
+			request.GetResponse().Dispose();
 		}
 
 		protected void SendJavascriptNotification(IEnumerable<Entity> devices, string args, string title, string message, string category, Guid organizationId, IOrganizationService service)
@@ -211,7 +211,7 @@ namespace MobileCrm.Server.Plugins.Activities
 					Chat.ChatBase.WriteDevice(writer, device, false);
 			}
 
-			request.GetResponse();
+			request.GetResponse().Dispose();
 		}
 
 		private IEnumerable<Entity> RetrieveDevices(EntityReference user, QueryExpression userQuery, IOrganizationService service)

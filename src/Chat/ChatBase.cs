@@ -142,9 +142,8 @@ namespace MobileCrm.Server.Plugins.Chat
 					while (devices.MoveNext());
 				}
 
-				// The response is not read or disposed; only its success (no exception) matters
-				// here.
-				request.GetResponse();
+				// The response is disposed unread; only its success (no exception) matters here.
+				request.GetResponse().Dispose();
 			}
 		}
 

@@ -3,6 +3,7 @@ using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Messages;
 using Microsoft.Xrm.Sdk.Query;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
@@ -166,7 +167,7 @@ namespace MobileCrm.Server.Plugins.Chat
         /// Static cache shared by all instances, keyed by entity name, so metadata is requested
         /// once per entity per process.
         /// </summary>
-        static private Dictionary<String, String> _primaryFields = new Dictionary<string, string>();
+        static private ConcurrentDictionary<String, String> _primaryFields = new ConcurrentDictionary<string, string>();
 
         private string GetPrimaryName(string entityName, Guid id)
         {

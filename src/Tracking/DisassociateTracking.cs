@@ -11,12 +11,10 @@ namespace MobileCrm.Server.Plugins.Tracking
     /// </summary>
     public class DisassociateTracking : TrackingBase
     {
-        private static Dictionary<string, Int32> _relationships;
+        private Dictionary<string, Int32> _relationships;
 
         public DisassociateTracking(String unsecureConfig, String secureConfig)
         {
-            // The map is static, so every instance of this plugin sees the configuration of the
-            // last one constructed.
             _relationships = new Configuration(unsecureConfig);
         }
 

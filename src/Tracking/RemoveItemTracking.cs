@@ -10,7 +10,7 @@ namespace MobileCrm.Server.Plugins.Tracking
     /// </summary>
     public class RemoveItemTracking : TrackingBase
     {
-        private static Dictionary<string, Int32> _relationships;
+        private Dictionary<string, Int32> _relationships;
 
         public RemoveItemTracking(String unsecureConfig, String secureConfig)
         {

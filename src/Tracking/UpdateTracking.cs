@@ -9,7 +9,7 @@ namespace MobileCrm.Server.Plugins.Tracking
     /// </summary>
     public class UpdateTracking : TrackingBase
     {
-        private static Dictionary<string, Int32> _entities;
+        private Dictionary<string, Int32> _entities;
 
         public UpdateTracking(String unsecureConfig, String secureConfig)
         {
