@@ -34,7 +34,7 @@ namespace MobileCrm.Server.Plugins.Tracking
                 if (target == null)
                     return;
 
-                CreateTracingRecord(service, Action.Delete, objectTypeCode, target.Id.ToString());
+                CreateTrackingRecord(service, Action.Delete, objectTypeCode, target.Id.ToString());
             }
         }
     }

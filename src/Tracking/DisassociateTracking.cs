@@ -43,10 +43,10 @@ namespace MobileCrm.Server.Plugins.Tracking
             // the same tracking string whichever side was the target.
             if (String.Compare(target.LogicalName + "id", relatedEntities[0].LogicalName + "id") <= 0)
                 foreach (var re in relatedEntities)
-                    CreateTracingRecord(service, Action.Disassociate, objectTypeCode, targetId.ToString() + "," + re.Id.ToString());
+                    CreateTrackingRecord(service, Action.Disassociate, objectTypeCode, targetId.ToString() + "," + re.Id.ToString());
             else
                 foreach (var re in relatedEntities)
-                    CreateTracingRecord(service, Action.Disassociate, objectTypeCode, re.Id.ToString() + "," + targetId.ToString());
+                    CreateTrackingRecord(service, Action.Disassociate, objectTypeCode, re.Id.ToString() + "," + targetId.ToString());
         }
     }
 }

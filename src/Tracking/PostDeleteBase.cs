@@ -25,7 +25,7 @@ namespace MobileCrm.Server.Plugins.Tracking
 
             if (target != null)
             {
-                CreateTracingRecord(service, Action.Delete, _objectTypeCode, target.Id.ToString());
+                CreateTrackingRecord(service, Action.Delete, _objectTypeCode, target.Id.ToString());
             }
         }
 

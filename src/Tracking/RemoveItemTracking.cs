@@ -35,7 +35,7 @@ namespace MobileCrm.Server.Plugins.Tracking
             foreach (var input in context.InputParameters)
                 trackingIds.Add((Guid)input.Value);
 
-            CreateTracingRecord(service, Action.Disassociate, objectTypeCode, $"{trackingIds[0]},{trackingIds[1]}");
+            CreateTrackingRecord(service, Action.Disassociate, objectTypeCode, $"{trackingIds[0]},{trackingIds[1]}");
         }
     }
 }

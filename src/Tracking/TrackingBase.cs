@@ -28,7 +28,7 @@ namespace MobileCrm.Server.Plugins.Tracking
             ExecuteInternal(serviceProvider, context);
         }
 
-        protected void CreateTracingRecord(IServiceProvider service, Action action, Int32 objectTypeCode, String tracking)
+        protected void CreateTrackingRecord(IServiceProvider service, Action action, Int32 objectTypeCode, String tracking)
         {
             IOrganizationServiceFactory serviceFactory = (IOrganizationServiceFactory)service.GetService(typeof(IOrganizationServiceFactory));
             // A null user id creates the service in the context of the system user.

@@ -34,7 +34,7 @@ namespace MobileCrm.Server.Plugins.Tracking
             if (target == null || !target.Contains("ownerid"))
                 return;
 
-            CreateTracingRecord(service, Action.Update, objectTypeCode, target.Id.ToString());
+            CreateTrackingRecord(service, Action.Update, objectTypeCode, target.Id.ToString());
         }
     }
 }
