@@ -26,11 +26,10 @@ namespace MobileCrm.Server.Plugins.Activities
             // Calls run as the workflow's user, while the chat sender is the initiating user.
             var orgService = executionContext.GetExtension<IOrganizationServiceFactory>().CreateOrganizationService(context.UserId);
             var chatService = new ChatService(orgService);
-            EntityReference eeUser = null;
-            var mdUser = context.InitiatingUserId;
-            var eeTopic = Topic.Get(executionContext);
+            EntityReference topicRecord = null;
+            var topic = Topic.Get(executionContext);
             // A given Topic takes precedence: Target is then not read and no record is looked up.
-            if (eeTopic == null)
+            if (topic == null)
             {
                 var attributeName = Target.Get(executionContext);
                 if (!string.IsNullOrEmpty(attributeName))
@@ -39,11 +38,11 @@ namespace MobileCrm.Server.Plugins.Activities
                     if (record.Contains(attributeName))
                     {
                         // A set lookup becomes the record the topic is found for; an empty one
-                        // leaves eeUser null, and then nothing is sent rather than failing.
+                        // leaves topicRecord null, and then nothing is sent rather than failing.
                         if (record[attributeName] != null)
                         {
-                            eeUser = record[attributeName] as EntityReference;
-                            if (eeUser == null)
+                            topicRecord = record[attributeName] as EntityReference;
+                            if (topicRecord == null)
                                 throw new InvalidOperationException($"Invalid attribute type '{attributeName}'. Expected type is Lookup.");
                         }
                     }
@@ -52,30 +51,29 @@ namespace MobileCrm.Server.Plugins.Activities
                 else
                 {
                     // With no Target named, the topic is looked up for the current record itself.
-                    eeUser = new EntityReference(context.PrimaryEntityName, context.PrimaryEntityId);
+                    topicRecord = new EntityReference(context.PrimaryEntityName, context.PrimaryEntityId);
                 }
             }
             var message = Message.Get(executionContext);
-            if (eeTopic != null || eeUser != null)
+            if (topic != null || topicRecord != null)
             {
                 if (message != null)
                 {
-                    var eeChatUser = chatService.GetChatUser(mdUser);
-                    if (eeTopic == null)
-                        eeTopic = chatService.GetChatTopic(eeUser, mdUser, eeChatUser);
+                    var chatUser = chatService.GetChatUser(context.InitiatingUserId);
+                    if (topic == null)
+                        topic = chatService.GetChatTopic(topicRecord, context.InitiatingUserId, chatUser);
                     // If no topic can be found for the record, the step ends quietly without
                     // sending.
-                    if (eeTopic != null)
+                    if (topic != null)
                     {
                         // The workflow designer passes a typed line break as the two characters
                         // backslash and n; this turns each such pair into a real newline before
                         // tags are filled in.
                         message = message.Replace("\\n", "\n");
                         message = chatService.ReplaceTag(message, "{entity}", context.PrimaryEntityName, context.PrimaryEntityId, null);
-                        message = chatService.ReplaceTag(message, "{user}", eeChatUser.LogicalName, eeChatUser.Id, null);
+                        message = chatService.ReplaceTag(message, "{user}", chatUser.LogicalName, chatUser.Id, null);
                         // The sent time is taken in UTC.
-                        var dtSent = DateTime.UtcNow;
-                        chatService.SendMessage(eeTopic, message, dtSent, eeChatUser);
+                        chatService.SendMessage(topic, message, DateTime.UtcNow, chatUser);
                     }
                 }
             }
