@@ -59,15 +59,15 @@ namespace MobileCrm.Server.Plugins.Activities
 				destUser = Team.Get(executionContext);
 				if (destUser == null)
 				{
-					var notfyFieldName = UserLink.Get(executionContext);
-					if (string.IsNullOrEmpty(notfyFieldName))
+					var userLink = UserLink.Get(executionContext);
+					if (string.IsNullOrEmpty(userLink))
 						throw new InvalidOperationException("Neither user, team nor teamlink specified.");
 
 					// A value starting with '<' is FetchXML; {entity} and {user} become the
 					// primary record id and the initiating user id.
-					if (notfyFieldName[0] == '<')
+					if (userLink[0] == '<')
 					{
-						var fetchXml = notfyFieldName.Replace("{entity}", context.PrimaryEntityId.ToString()).Replace("{user}", context.InitiatingUserId.ToString());
+						var fetchXml = userLink.Replace("{entity}", context.PrimaryEntityId.ToString()).Replace("{user}", context.InitiatingUserId.ToString());
 						var fetchXmlToQueryExpressionRequest = new FetchXmlToQueryExpressionRequest
 						{
 							FetchXml = fetchXml
@@ -78,22 +78,22 @@ namespace MobileCrm.Server.Plugins.Activities
 					else
 					{
 						Guid guid;
-						string[] split = notfyFieldName.Split(new[] { ':' });
+						string[] split = userLink.Split(new[] { ':' });
 						// "logicalname:guid" names a record directly; anything else is read as a
 						// lookup attribute name on the primary record.
 						if (split.Length == 2 && Guid.TryParse(split[1], out guid))
 							destUser = new EntityReference(split[0], guid);
 						else
 						{
-							var target = organizationService.Retrieve(context.PrimaryEntityName, context.PrimaryEntityId, new ColumnSet(notfyFieldName));
-							if (target != null && target.Contains(notfyFieldName))
+							var target = organizationService.Retrieve(context.PrimaryEntityName, context.PrimaryEntityId, new ColumnSet(userLink));
+							if (target != null && target.Contains(userLink))
 							{
-								destUser = target[notfyFieldName] as EntityReference;
+								destUser = target[userLink] as EntityReference;
 								if (destUser == null)
-									throw new InvalidOperationException(string.Format("Invalid attribute type '{0}'. Expected type is Lookup.", notfyFieldName));
+									throw new InvalidOperationException(string.Format("Invalid attribute type '{0}'. Expected type is Lookup.", userLink));
 							}
 							else
-								throw new InvalidOperationException(string.Format("Entity attribute '{0}' not found.", notfyFieldName));
+								throw new InvalidOperationException(string.Format("Entity attribute '{0}' not found.", userLink));
 						}
 					}
 				}
@@ -105,7 +105,7 @@ namespace MobileCrm.Server.Plugins.Activities
 				if (destUser != null || userQuery != null)
 				{
 					// format message
-					var metadata = ((RetrieveEntityResponse)organizationService.Execute(new Microsoft.Xrm.Sdk.Messages.RetrieveEntityRequest() { LogicalName = context.PrimaryEntityName })).EntityMetadata;
+					var metadata = ((RetrieveEntityResponse)organizationService.Execute(new RetrieveEntityRequest() { LogicalName = context.PrimaryEntityName })).EntityMetadata;
 					var primaryNameAttribute = metadata.PrimaryNameAttribute;
 
 					Entity entity;
@@ -242,7 +242,7 @@ namespace MobileCrm.Server.Plugins.Activities
 			else if (userQuery != null)
 			{
 				var entityName = userQuery.EntityName;
-				var metadata = ((RetrieveEntityResponse)service.Execute(new Microsoft.Xrm.Sdk.Messages.RetrieveEntityRequest() { LogicalName = entityName })).EntityMetadata;
+				var metadata = ((RetrieveEntityResponse)service.Execute(new RetrieveEntityRequest() { LogicalName = entityName })).EntityMetadata;
 				var primaryIdAttribute = metadata.PrimaryIdAttribute;
 
 				// The FetchXML's criteria and links are grafted onto a join from device owner to
