@@ -155,12 +155,12 @@ namespace MobileCrm.Server.Plugins.Chat
             return msg;
         }
 
-        public string GetPrivateChannelEntityName(Guid chatUser, Guid otherUserId)
+        public string GetPrivateChannelEntityName(Guid userId, Guid otherUserId)
         {
-            var str1 = chatUser.ToString();
-            var str2 = otherUserId.ToString();
+            var userText = userId.ToString();
+            var otherUserText = otherUserId.ToString();
 
-            return PrivateChannelPrefix + (String.Compare(str1, str2, StringComparison.OrdinalIgnoreCase) > 0 ? $"{str1},{str2}" : $"{str2},{str1}");
+            return PrivateChannelPrefix + (String.Compare(userText, otherUserText, StringComparison.OrdinalIgnoreCase) > 0 ? $"{userText},{otherUserText}" : $"{otherUserText},{userText}");
         }
 
         /// <summary>
@@ -180,8 +180,7 @@ namespace MobileCrm.Server.Plugins.Chat
 
         private string GetPrimaryField(String entityName)
         {
-            Boolean result = _primaryFields.TryGetValue(entityName, out String primaryField);
-            if (!result)
+            if (!_primaryFields.TryGetValue(entityName, out String primaryField))
             {
                 RetrieveEntityRequest request = new RetrieveEntityRequest { LogicalName = entityName };
                 RetrieveEntityResponse response = (RetrieveEntityResponse)_service.Execute(request);

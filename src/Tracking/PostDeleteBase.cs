@@ -39,8 +39,7 @@ namespace MobileCrm.Server.Plugins.Tracking
             RetrieveEntityResponse response = (RetrieveEntityResponse)organization.Execute(request);
 
             // Value throws if the metadata has no object type code.
-            int objectTypeCode = response.EntityMetadata.ObjectTypeCode.Value;
-            return objectTypeCode;
+            return response.EntityMetadata.ObjectTypeCode.Value;
         }
     }
 }
