@@ -307,17 +307,14 @@ namespace MobileCrm.Server.Plugins.Chat
 			var query = new QueryExpression();
 			query.EntityName = "renvaren_mobiledevice";
 			query.Distinct = true;
-			query.ColumnSet = isVoIP ? new ColumnSet(new String[] { "renvaren_pushid", "renvaren_voiptoken", "renvaren_deviceos" }) : new ColumnSet("renvaren_pushid", "renvaren_deviceos");
+			query.ColumnSet = isVoIP ? new ColumnSet("renvaren_pushid", "renvaren_voiptoken", "renvaren_deviceos") : new ColumnSet("renvaren_pushid", "renvaren_deviceos");
 			query.Criteria.AddCondition("renvaren_pushid", ConditionOperator.NotNull);
 			query.Criteria.AddCondition("modifiedon", ConditionOperator.LastXDays, 14);
 			query.Orders.Add(new OrderExpression("renvaren_pushid", OrderType.Ascending));
 
-			LinkEntity mobileUserLink;
-			{
-				mobileUserLink = query.AddLink("renvaren_chatuser", "renvaren_ownerid", "renvaren_userid", JoinOperator.Inner);
-				if (chatUser != null)
-					mobileUserLink.LinkCriteria.AddCondition("renvaren_chatuserid", ConditionOperator.NotEqual, chatUser.Id);
-			}
+			var mobileUserLink = query.AddLink("renvaren_chatuser", "renvaren_ownerid", "renvaren_userid", JoinOperator.Inner);
+			if (chatUser != null)
+				mobileUserLink.LinkCriteria.AddCondition("renvaren_chatuserid", ConditionOperator.NotEqual, chatUser.Id);
 
 			if (!all)
 			{

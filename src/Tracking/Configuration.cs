@@ -12,12 +12,12 @@ namespace MobileCrm.Server.Plugins.Tracking
         public Configuration(String values)
         {
             if (String.IsNullOrWhiteSpace(values)) return;
-            var valuesA = values.Split(',');
+            var items = values.Split(',');
 
             // Pairs are read two at a time, so an odd count of values fails on the missing number;
             // a repeated name throws on Add.
-            for (int i = 0; i < valuesA.Length; i += 2)
-                base.Add(valuesA[i], System.Convert.ToInt32(valuesA[i + 1]));
+            for (int i = 0; i < items.Length; i += 2)
+                base.Add(items[i], System.Convert.ToInt32(items[i + 1]));
         }
     }
 }

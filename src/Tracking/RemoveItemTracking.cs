@@ -26,7 +26,7 @@ namespace MobileCrm.Server.Plugins.Tracking
             if (!_relationships.TryGetValue(key, out objectTypeCode))
                 return;
 
-            //expected input parameteres are: item ID and group/questionnaire Id
+            //expected input parameters are: item ID and group/questionnaire Id
             if (context.InputParameters.Count != 2)
                 return;
 
